@@ -15,7 +15,7 @@ public class SOLVERENDisplayRelayCode : NetworkBehaviour
     void Awake()
     {
         // Registered in Awake so every cluster node can receive the broadcast sent at spawn.
-        QuaviTra.Unity.Cluster.AddMessageHandler(this, ClusterDisplayRelayCode);
+        QuaviTra.Unity.Cluster.AddMessageHandler<string>(this, ClusterDisplayRelayCode);
     }
 
     private SOLVERENNetworkManager GetSOLVERENNetworkManager()
