@@ -10,12 +10,19 @@ using Xunit;
 /// <summary>Loads the example scene through the player, with a test's changes made before Awake.</summary>
 public static class Scene
 {
+    static List<string> s_Log = new List<string>();
+
+    static Scene()
+    {
+        Application.logMessageReceived += (condition, stackTrace, type) => s_Log.Add(condition);
+    }
+
+    /// <summary>Returns the log lines of the load and of the frames that follow.</summary>
     public static List<string> Load(Action iChange = null, bool iWithManager = true, VRKernel iKernel = null)
     {
-        var log = new List<string>();
+        var log = s_Log = new List<string>();
         Application.isEditor = false;
         SOLVEREN.Kernel = iKernel ?? ExampleScene.CreateKernel();
-        Application.logMessageReceived += (condition, stackTrace, type) => log.Add(condition);
         Player.LoadScene(() =>
         {
             ExampleScene.Build(iWithManager);
