@@ -35,6 +35,7 @@ public static class ExampleScene
     {
         var go = new GameObject(iName);
         go.transform.parent = iParent.transform;
+        go.transform.localPosition = Vector3.zero;
         foreach (System.Type type in iComponents)
             go.AddComponent(type);
         return go;

@@ -31,6 +31,20 @@ public static class Scene
         return log;
     }
 
+    /// <summary>The example's kernel without one of its nodes.</summary>
+    public static VRKernel KernelWithout(string iNodeName)
+    {
+        VRKernel full = ExampleScene.CreateKernel();
+        var kernel = new VRKernel();
+        foreach (vrNode3D node in full.DisplayMgr.Nodes)
+            if (node.GetName() != iNodeName)
+                kernel.DisplayMgr.AddNode(node);
+        kernel.DisplayMgr.AddCamera(full.DisplayMgr.GetCamera("VPCamera"));
+        kernel.DeviceMgr.AddWand(full.DeviceMgr.GetWand(0));
+        kernel.DeviceMgr.AddWand(full.DeviceMgr.GetWand(1));
+        return kernel;
+    }
+
     public static void Frames(int iCount)
     {
         for (int i = 0; i < iCount; ++i)
@@ -38,4 +52,15 @@ public static class Scene
     }
 
     public static T Find<T>(string iName) => GameObject.Find(iName).GetComponent<T>();
+
+    public static void Near(float iX, float iY, float iZ, Vector3 iActual)
+    {
+        Assert.Equal(iX, iActual.x, 3);
+        Assert.Equal(iY, iActual.y, 3);
+        Assert.Equal(iZ, iActual.z, 3);
+    }
+
+    /// <summary>Names of the enabled renderers under the object.</summary>
+    public static string[] Shown(GameObject iRoot)
+        => System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(System.Linq.Enumerable.Where(iRoot.GetComponentsInChildren<Renderer>(), r => r.enabled), r => r.name));
 }
