@@ -14,7 +14,7 @@ public static class Scene
 
     static Scene()
     {
-        Application.logMessageReceived += (condition, stackTrace, type) => s_Log.Add(condition);
+        Application.logMessageReceived += (condition, stackTrace, type) => s_Log.Add(type == LogType.Exception ? "Exception: " + condition : condition);
     }
 
     /// <summary>Returns the log lines of the load and of the frames that follow.</summary>
