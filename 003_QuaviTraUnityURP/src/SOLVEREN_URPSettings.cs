@@ -89,6 +89,7 @@ namespace QuaviTra.Unity.URP
                     if (DisableMotionBlur)
                     {
                         if (Verbose) SOLVERENTools.Log(2, "[ ] SOLVEREN: Motion Blur found on '" + volumeName + "'. Disabling.");
+                        motionBlur.active = false;
                     }
                     else
                     {
