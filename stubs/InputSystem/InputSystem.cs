@@ -59,6 +59,8 @@ namespace UnityEngine.InputSystem
         static readonly List<InputDevice> s_Devices = new List<InputDevice>();
         static readonly List<Action> s_Events = new List<Action>();
 
+        public static IReadOnlyList<InputDevice> devices => s_Devices;
+
         public static void RegisterLayout<T>() where T : InputDevice
             => s_Layouts[typeof(T)] = typeof(T).GetCustomAttribute<InputControlLayoutAttribute>()?.stateType;
 
