@@ -67,6 +67,9 @@ public static class ExampleScene
         SOLVERENNetworkManager pMgr = network.AddComponent<SOLVERENNetworkManager>();
         pMgr.NetType = SOLVERENNetworkManager.NetworkType.Host;
         pMgr.UseRelay = true;
+        // A listener as the Inspector would wire it, for a refused join code.
+        pMgr._onRelayServiceException = new SOLVERENNetworkManager.RelayExceptionEvent();
+        pMgr._onRelayServiceException.AddListener(e => Debug.LogWarning("Relay refused the connection: " + e.Message));
 
         var relayCode = new GameObject("RelayCode", typeof(NetworkObject), typeof(TextMeshProUGUI));
         relayCode.GetComponent<TextMeshProUGUI>().enabled = false;

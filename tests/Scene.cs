@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using QuaviTra;
 using UnityEngine;
 using Xunit;
@@ -62,5 +63,5 @@ public static class Scene
 
     /// <summary>Names of the enabled renderers under the object.</summary>
     public static string[] Shown(GameObject iRoot)
-        => System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(System.Linq.Enumerable.Where(iRoot.GetComponentsInChildren<Renderer>(), r => r.enabled), r => r.name));
+        => iRoot.GetComponentsInChildren<Renderer>().Where(r => r.enabled).Select(r => r.name).ToArray();
 }

@@ -70,7 +70,6 @@ namespace UnityEngine.InputSystem
             var device = new T { name = name ?? typeof(T).Name, usages = new string[0] };
             if (!s_Layouts.TryGetValue(typeof(T), out Type stateType) || stateType == null)
                 throw new ArgumentException($"No layout with a state struct registered for {typeof(T).Name}");
-            device.device = device;
             device._state = new byte[Marshal.SizeOf(stateType)];
             foreach (FieldInfo field in stateType.GetFields())
                 foreach (InputControlAttribute attribute in field.GetCustomAttributes<InputControlAttribute>())

@@ -56,7 +56,7 @@ namespace Unity.Services.Relay
         public static RelayService Instance { get; } = new RelayService();
 
         readonly Dictionary<Guid, string> _codes = new Dictionary<Guid, string>();
-        readonly Dictionary<string, Allocation> _allocationsByCode = new Dictionary<string, Allocation>();
+        readonly HashSet<string> _handedOut = new HashSet<string>();
         readonly Random _random = new Random();
 
         public Task<Allocation> CreateAllocationAsync(int maxConnections, string region = null)
@@ -78,16 +78,15 @@ namespace Unity.Services.Relay
                     for (int i = 0; i < letters.Length; ++i)
                         letters[i] = CodeLetters[_random.Next(CodeLetters.Length)];
                     code = new string(letters);
-                } while (_allocationsByCode.ContainsKey(code));
+                } while (!_handedOut.Add(code));
                 _codes[allocationId] = code;
-                _allocationsByCode[code] = new Allocation { AllocationId = allocationId };
             }
             return Task.FromResult(code);
         }
 
         public Task<JoinAllocation> JoinAllocationAsync(string joinCode)
         {
-            if (joinCode == null || !_allocationsByCode.ContainsKey(joinCode))
+            if (joinCode == null || !_handedOut.Contains(joinCode))
                 throw new RelayServiceException($"Join code '{joinCode}' not found");
             return Task.FromResult(new JoinAllocation { AllocationId = Guid.NewGuid() });
         }

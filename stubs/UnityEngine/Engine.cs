@@ -75,13 +75,10 @@ namespace UnityEngine
 
     public class RenderTexture : Texture
     {
-        public RenderTexture(int width, int height, int depth) { this.width = width; this.height = height; this.depth = depth; }
+        public RenderTexture(int width, int height, int depth) { this.width = width; this.height = height; }
         public int width { get; }
         public int height { get; }
-        public int depth { get; }
-        public bool IsCreated() => _created;
-        public bool Create() => _created = true;
-        bool _created;
+        public bool Create() => true;
     }
 
     public class Shader : Object

@@ -17,7 +17,6 @@ namespace UnityEngine
         public Vector3 localScale { get; set; } = Vector3.one;
 
         public Transform root => _parent == null ? this : _parent.root;
-        public int childCount => _children.Count;
 
         /// <summary>Setting the parent keeps the world pose, as Unity does.</summary>
         public Transform parent
