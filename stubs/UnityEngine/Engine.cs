@@ -16,7 +16,7 @@ namespace UnityEngine
         public delegate void LogCallback(string condition, string stackTrace, LogType type);
         public static event LogCallback logMessageReceived;
 
-        public static bool isPlaying { get; set; } = true;
+        public static bool isPlaying => true;
         public static bool isEditor { get; set; }
 
         internal static void Raise(string condition, string stackTrace, LogType type)
