@@ -47,4 +47,16 @@ public class AvatarTests
         Scene.Near(0.4f, 1.36f, 0.4f, Avatar.HandRight.transform.position);
         Assert.Empty(Scene.Shown(Avatar.gameObject));
     }
+
+    [Fact]
+    public void NonOwnerAvatarChangesNothing()
+    {
+        Scene.Load();
+        Scene.Frames(1);
+        Avatar.GetComponent<Unity.Netcode.NetworkObject>().ChangeOwnership(5);
+        Scene.Frames(2);
+
+        Assert.Null(Avatar.Head.GetComponent<SOLVERENFollowSOLVERENNode>());
+        Assert.Equal(6, Scene.Shown(Avatar.gameObject).Length);
+    }
 }
