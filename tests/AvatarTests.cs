@@ -46,6 +46,13 @@ public class AvatarTests
         Scene.Near(0.0f, 1.36f, 0.4f, Avatar.HandLeft.transform.position);
         Scene.Near(0.4f, 1.36f, 0.4f, Avatar.HandRight.transform.position);
         Assert.Empty(Scene.Shown(Avatar.gameObject));
+
+        // A hand left unassigned is skipped; the rest is still hidden.
+        var log = Scene.Load(() => Scene.Find<Unity.Netcode.NetworkManager>("NetworkManager").NetworkConfig.PlayerPrefab.GetComponent<SOLVERENAvatar>().HandLeft = null, iWithManager: false);
+        Scene.Frames(3);
+
+        Assert.DoesNotContain(log, line => line.StartsWith("Exception:"));
+        Assert.Equal(new[] { "HandLeft" }, Scene.Shown(Avatar.gameObject));
     }
 
     [Fact]

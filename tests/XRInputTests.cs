@@ -14,12 +14,14 @@ public class XRInputTests
     [Fact]
     public void WandsBecomeInputDevicesFedFromTheKernel()
     {
-        Scene.Load();
+        GameObject legacyWandPrefab = null;
+        Scene.Load(() => legacyWandPrefab = Player.Prefab("LegacyWand").AddComponent<SOLVERENWand>().gameObject);
         SOLVERENWandDevice right = SOLVERENWandDevice.RightWand;
         SOLVERENWandDevice left = SOLVERENWandDevice.LeftWand;
         Assert.Equal(new[] { "RightHand" }, right.usages);
         Assert.Equal(new[] { "LeftHand" }, left.usages);
         Assert.False(Resources.FindObjectsOfTypeAll<SOLVERENWand>()[0].gameObject.activeSelf);
+        Assert.True(legacyWandPrefab.activeSelf);
 
         Scene.Frames(1);
         Assert.Equal((true, false, true), (right.button0.isPressed, right.button1.isPressed, right.button2.isPressed));
@@ -75,5 +77,15 @@ public class XRInputTests
         Assert.True(XRGeneralSettings.Instance.Manager.subsystemsRunning);
         Assert.Empty(InputSystem.devices);
         Assert.Equal(XROrigin.TrackingOriginMode.NotSpecified, Object.FindFirstObjectByType<XROrigin>().RequestedTrackingOriginMode);
+
+        // A disabled manager counts as absent.
+        Scene.Load(() =>
+        {
+            GameObject.Find("SOLVERENManager").GetComponent<SOLVERENManager>().enabled = false;
+            XRGeneralSettings.Instance.Manager.StopSubsystems();
+        });
+
+        Assert.True(XRGeneralSettings.Instance.Manager.subsystemsRunning);
+        Assert.Equal(1.36f, Object.FindFirstObjectByType<XROrigin>().CameraFloorOffsetObject.transform.localPosition.y);
     }
 }

@@ -24,11 +24,14 @@ public class SOLVERENAvatar : MonoBehaviour
 
     /// <summary>
     /// Only the object's name is sent. Each receiver matches it against this avatar's descendants,
-    /// so every descendant with that name is hidden too.
+    /// so every descendant with that name is hidden too. An unassigned object sends nothing.
     /// </summary>
     private void HideChild(GameObject iGO)
     {
-        Cluster.BroadcastMessage(this, iGO.name);
+        if (iGO != null)
+        {
+            Cluster.BroadcastMessage(this, iGO.name);
+        }
     }
 
     /// <summary>

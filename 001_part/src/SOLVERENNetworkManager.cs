@@ -197,7 +197,7 @@ public class SOLVERENNetworkManager : MonoBehaviour
         if(SOLVERENTools.GetSOLVERENManager(false) && SOLVEREN.ClusterMgr.IsServerOrNoClusterConfig())
         {
             // Only the prefab id is sent; position and rotation stay local to this node.
-            Cluster.BroadcastMessage(this, netObj.NetworkObjectId, (byte)VRClusterMessageId.MVRMSG_NetObjectSpawn);
+            Cluster.BroadcastMessage(this, iPrefab.GetComponent<NetworkObject>().NetworkObjectId, (byte)VRClusterMessageId.MVRMSG_NetObjectSpawn);
         }
 
         return netObj;
@@ -369,10 +369,9 @@ public class SOLVERENNetworkManager : MonoBehaviour
                 NetType = SOLVERENNetworkManager.NetworkType.Server;
                 UseRelay = false;
             }
-            else if (arg == "--solveren-net-connect")
+            else if (arg == "--solveren-net-connect" && (i + 1) < cmdLineArgs.Length)
             {
-                // Reads the next argument as the address; if this flag is last, indexing past the
-                // end throws.
+                // Reads the next argument as the address; a flag given last is ignored.
                 ConnectionAddress = cmdLineArgs[++i];
                 NetType = SOLVERENNetworkManager.NetworkType.Client;
                 UseRelay = false;
@@ -387,10 +386,9 @@ public class SOLVERENNetworkManager : MonoBehaviour
                 NetType = SOLVERENNetworkManager.NetworkType.Server;
                 UseRelay = true;
             }
-            else if (arg == "--solveren-net-connect-relay")
+            else if (arg == "--solveren-net-connect-relay" && (i + 1) < cmdLineArgs.Length)
             {
-                // Same as the connect flag: the join code must follow, or indexing past the end
-                // throws.
+                // Same as the connect flag: the join code must follow, or the flag is ignored.
                 JoinCode = cmdLineArgs[++i];
                 NetType = SOLVERENNetworkManager.NetworkType.Client;
                 UseRelay = true;
@@ -419,11 +417,13 @@ public class SOLVERENNetworkManager : MonoBehaviour
                 WebSockets = false;
                 GetComponent<UnityTransport>().UseWebSockets = WebSockets;
             }
-            else if (arg == "--solveren-net-connect-port")
+            else if (arg == "--solveren-net-connect-port" && (i + 1) < cmdLineArgs.Length)
             {
-                // If parsing fails, TryParse sets NetworkPort to 0 instead of keeping the old
-                // value.
-                ushort.TryParse(cmdLineArgs[++i], out NetworkPort);
+                // A value that does not parse keeps the configured port.
+                if (ushort.TryParse(cmdLineArgs[++i], out ushort port))
+                {
+                    NetworkPort = port;
+                }
             }
         }
     }

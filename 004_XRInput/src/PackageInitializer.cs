@@ -19,9 +19,9 @@ public static class PackageInitializer
     [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.AfterSceneLoad)]
     public static void Initialize()
     {
-        // Found even when disabled; in that case the scene keeps Unity XR in the player and only
-        // the rig fixes below are skipped.
-        if (QuaviTra.Unity.SOLVERENTools.GetSOLVERENManager(check_enabled: false))
+        // A disabled manager counts as absent: the player keeps Unity XR and the rig fixes below
+        // are skipped.
+        if (QuaviTra.Unity.SOLVERENTools.GetSOLVERENManager(check_enabled: true))
         {
             QuaviTra.Unity.SOLVERENTools.SOLVERENDisableAttributes(false);
             // Unity XR is stopped only in the editor, and started only in a player build, so each

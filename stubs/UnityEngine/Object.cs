@@ -7,6 +7,7 @@ using System.Linq;
 namespace UnityEngine
 {
     public enum FindObjectsSortMode { None, InstanceID }
+    public enum FindObjectsInactive { Exclude, Include }
 
     public class Object
     {
@@ -42,6 +43,9 @@ namespace UnityEngine
 
         public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object
             => Player.SceneObjects(typeof(T)).Cast<T>().ToArray();
+
+        public static T[] FindObjectsByType<T>(FindObjectsInactive findObjectsInactive, FindObjectsSortMode sortMode) where T : Object
+            => Player.SceneObjects(typeof(T), findObjectsInactive == FindObjectsInactive.Include).Cast<T>().ToArray();
     }
 
     public sealed class GameObject : Object

@@ -18,9 +18,9 @@ namespace UnityEngine
 
         internal static IEnumerable<Object> AllObjects() => s_Objects.Where(o => !o._destroyed).ToArray();
 
-        /// <summary>Objects of the scene whose GameObject is active, as Find and FindObjectsByType see them.</summary>
-        internal static IEnumerable<Object> SceneObjects(Type type) => AllObjects().Where(o => type.IsInstanceOfType(o)
-            && (o is GameObject go ? go : (o as Component)?.gameObject) is GameObject owner && owner.InScene && owner.activeInHierarchy);
+        /// <summary>Objects of the scene whose GameObject is active (or any, with includeInactive), as Find and FindObjectsByType see them.</summary>
+        internal static IEnumerable<Object> SceneObjects(Type type, bool includeInactive = false) => AllObjects().Where(o => type.IsInstanceOfType(o)
+            && (o is GameObject go ? go : (o as Component)?.gameObject) is GameObject owner && owner.InScene && (includeInactive || owner.activeInHierarchy));
 
         static Behaviour[] SceneBehaviours() => SceneObjects(typeof(Behaviour)).Cast<Behaviour>().ToArray();
 

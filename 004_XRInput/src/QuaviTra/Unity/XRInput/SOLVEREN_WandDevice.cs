@@ -210,9 +210,9 @@ namespace QuaviTra.Unity.XRInput
             }
 
             // And disable legacy SOLVERENWands
-            SOLVERENWand[] legacy_wands = Resources.FindObjectsOfTypeAll<SOLVERENWand>();
-            // Includes inactive objects, so legacy wands are all turned off and cannot report
-            // input alongside these devices.
+            SOLVERENWand[] legacy_wands = UnityEngine.Object.FindObjectsByType<SOLVERENWand>(FindObjectsInactive.Include, FindObjectsSortMode.None);
+            // Includes inactive scene objects but no prefab assets, so legacy wands are all turned
+            // off and cannot report input alongside these devices.
             foreach (SOLVERENWand w in legacy_wands)
                 w.gameObject.SetActive(false);
         }
