@@ -81,7 +81,7 @@ public class XRInputTests
         // A disabled manager counts as absent.
         Scene.Load(() =>
         {
-            GameObject.Find("SOLVERENManager").GetComponent<SOLVERENManager>().enabled = false;
+            Scene.Find<SOLVERENManager>("SOLVERENManager").enabled = false;
             XRGeneralSettings.Instance.Manager.StopSubsystems();
         });
 
