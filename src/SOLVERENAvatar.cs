@@ -55,9 +55,9 @@ public class SOLVERENAvatar : MonoBehaviour
         if(renderer != null)
             renderer.enabled = false;
 
-        var renderer2 = iGO.GetComponent<SkinnedMeshRenderer>();
-        if (renderer2 != null)
-            renderer2.enabled = false;
+        var skinnedRenderer = iGO.GetComponent<SkinnedMeshRenderer>();
+        if (skinnedRenderer != null)
+            skinnedRenderer.enabled = false;
 
         foreach (Transform child in iGO.transform) 
         {
@@ -268,11 +268,11 @@ public class SOLVERENAvatar : MonoBehaviour
         }
         else
         {
-            var solverenAComp = iAvatarNode.AddComponent<SOLVERENFollowSOLVERENNode>();
-            solverenAComp.SetNode(iSOLVERENNode);
+            var followComp = iAvatarNode.AddComponent<SOLVERENFollowSOLVERENNode>();
+            followComp.SetNode(iSOLVERENNode);
 
             //Manual offset
-            solverenAComp.RotationOffsetsEuler = rot;
+            followComp.RotationOffsetsEuler = rot;
         }
     }
 

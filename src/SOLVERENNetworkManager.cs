@@ -100,7 +100,7 @@ public class SOLVERENNetworkManager : MonoBehaviour
         SOLVERENTools.Log((int)QuaviTra.VRLogLevel.MVRLOG_LEVEL_INFO, $"[+] SOLVERENNetworkManager: Server started.");
     }
 
-    void OnServerStopped(bool iBool)
+    void OnServerStopped(bool iWasHost)
     {
         SOLVERENTools.Log((int)QuaviTra.VRLogLevel.MVRLOG_LEVEL_INFO, $"[ ] SOLVERENNetworkManager: Server stopped.");
     }

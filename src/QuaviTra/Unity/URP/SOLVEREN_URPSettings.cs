@@ -144,8 +144,8 @@ namespace QuaviTra.Unity.URP
             var data = GraphicsSettings.defaultRenderPipeline as UniversalRenderPipelineAsset;
             // The renderer list is reached through a non-public field by reflection. Only entry 0
             // gets the pass, so other renderers in the asset stay unchanged.
-            FieldInfo propertyInfo = data.GetType().GetField("m_RendererDataList", BindingFlags.Instance | BindingFlags.NonPublic);
-            var forwardRendererData = (propertyInfo?.GetValue(data) as ScriptableRendererData[])[0];
+            FieldInfo fieldInfo = data.GetType().GetField("m_RendererDataList", BindingFlags.Instance | BindingFlags.NonPublic);
+            var forwardRendererData = (fieldInfo?.GetValue(data) as ScriptableRendererData[])[0];
 
             var passFeature = ScriptableObject.CreateInstance<SOLVERENProjectiveTransformPassFeature>();
             forwardRendererData.rendererFeatures.Add(passFeature);
@@ -159,8 +159,8 @@ namespace QuaviTra.Unity.URP
             if (_warpSetup) { return; }
 
             var data = GraphicsSettings.defaultRenderPipeline as UniversalRenderPipelineAsset;
-            FieldInfo propertyInfo = data.GetType().GetField("m_RendererDataList", BindingFlags.Instance | BindingFlags.NonPublic);
-            var forwardRendererData = (propertyInfo?.GetValue(data) as ScriptableRendererData[])[0];
+            FieldInfo fieldInfo = data.GetType().GetField("m_RendererDataList", BindingFlags.Instance | BindingFlags.NonPublic);
+            var forwardRendererData = (fieldInfo?.GetValue(data) as ScriptableRendererData[])[0];
 
             var passFeature = ScriptableObject.CreateInstance<SOLVERENWarpPassFeature>();
 
@@ -202,8 +202,8 @@ namespace QuaviTra.Unity.URP
             // setup methods add to. This keeps the added passes from staying in that shared
             // asset's feature list after the session ends.
             var data = GraphicsSettings.defaultRenderPipeline as UniversalRenderPipelineAsset;
-            FieldInfo propertyInfo = data.GetType().GetField("m_RendererDataList", BindingFlags.Instance | BindingFlags.NonPublic);
-            var rendererData = (propertyInfo?.GetValue(data) as ScriptableRendererData[])[0];
+            FieldInfo fieldInfo = data.GetType().GetField("m_RendererDataList", BindingFlags.Instance | BindingFlags.NonPublic);
+            var rendererData = (fieldInfo?.GetValue(data) as ScriptableRendererData[])[0];
             // Matches are collected first and removed afterwards, because removing from the list
             // while the foreach walks it would throw.
             var featsToRemove = new List<ScriptableRendererFeature>();

@@ -156,10 +156,10 @@ namespace QuaviTra.Unity.XRInput
             state.position = new Vector3(objPos.x, objPos.z, objPos.y);
 
             // Do the same thing but for rotation
-            vrQuat localRot = wandParent.GetOrientationWorld();
+            vrQuat worldRot = wandParent.GetOrientationWorld();
             // Swapping two axes flips handedness, so w is negated to keep the rotation direction
             // consistent after the swap.
-            state.rotation = new Quaternion(localRot.x, localRot.z, localRot.y, -localRot.w);
+            state.rotation = new Quaternion(worldRot.x, worldRot.z, worldRot.y, -worldRot.w);
 
             // We are always tracking.
             state.trackingState = (int)(InputTrackingState.Position | InputTrackingState.Rotation); 
