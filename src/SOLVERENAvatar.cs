@@ -145,7 +145,7 @@ public class SOLVERENAvatar : MonoBehaviour
                         }
                         if (controller != null)
                         {                          
-                            _trackedHandLeft = controller.gameObject;
+                            _trackedHandLeft = controller;
                         }
                         else
                         {
@@ -159,7 +159,7 @@ public class SOLVERENAvatar : MonoBehaviour
                         }
                         if (controller != null)
                         {
-                            _trackedHandRight = controller.gameObject;
+                            _trackedHandRight = controller;
                         }
                         else
                         {
@@ -256,7 +256,7 @@ public class SOLVERENAvatar : MonoBehaviour
     /// </summary>
     private void AssociateNodes(GameObject iSOLVERENNode, GameObject iAvatarNode, Vector3? iRotationOffsetsEuler = null)
     {
-        Vector3 rot = new Vector3(0.0F, 0.0F, 0.0F);
+        Vector3 rot = Vector3.zero;
 
         if (iRotationOffsetsEuler != null)
             rot = (Vector3)iRotationOffsetsEuler;

@@ -129,17 +129,17 @@ namespace QuaviTra.Unity.XRInput
             // Sixth entry feeds the isTracked bit (bit 5) declared in the state struct.
             bool[] buttonStates = new bool[]
             {
-                wand.IsButtonPressed((uint)0),
-                wand.IsButtonPressed((uint)1),
-                wand.IsButtonPressed((uint)2),
-                wand.IsButtonPressed((uint)3),
-                wand.IsButtonPressed((uint)4),
+                wand.IsButtonPressed(0),
+                wand.IsButtonPressed(1),
+                wand.IsButtonPressed(2),
+                wand.IsButtonPressed(3),
+                wand.IsButtonPressed(4),
                 true  // If this script runs, the controller is being tracked
             };
             // Each pressed button sets its own bit; e.g. buttons 0 and 2 pressed plus tracked
             // gives 1 + 4 + 32 = 37.
             UInt16 buttonValues = 0;
-            for(int i=0; i<6; ++i)
+            for(int i=0; i<buttonStates.Length; ++i)
             {
                 if (buttonStates[i])
                     buttonValues += (ushort)(1 << i);
@@ -193,7 +193,6 @@ namespace QuaviTra.Unity.XRInput
             if (SOLVERENTools.GetSOLVERENManager(check_enabled: false) == null)
                 return;
 
-            var wands = SOLVEREN.DeviceMgr.Wands;
             // A device is created only for wands that exist, so a single-wand setup yields only
             // RightWand.
             if (SOLVEREN.DeviceMgr.GetWand(0) != null)
@@ -239,12 +238,12 @@ namespace QuaviTra.Unity.XRInput
         /// <summary>
         /// Six button bits share this 16-bit field at offset 0, so the axis must start at byte 2.
         /// </summary>
-        [FieldOffset(0)] [InputControl(name = "button0", displayName = "Button 0", layout = "Button", bit = (uint)0, usages = new[] { "PrimaryButton", "PrimaryTrigger", "Submit", "GripButton", "TriggerButton" }, aliases = new string[] { "gripPressed", "triggerPressed" })]
-        [InputControl(name = "button1", displayName = "Button 1", layout = "Button", bit = (uint)1, usages = new[] { "SecondaryAction", "GripButton" }, aliases = new[] { "gripPressed" })]
-        [InputControl(name = "button2", displayName = "Button 2", layout = "Button", bit = (uint)2)]
-        [InputControl(name = "button3", displayName = "Button 3", layout = "Button", bit = (uint)3)]
-        [InputControl(name = "button4", displayName = "Button 4", layout = "Button", bit = (uint)4)]
-        [InputControl(name = "isTracked", displayName = "Tracked", layout = "Button", bit = (uint)5)]
+        [FieldOffset(0)] [InputControl(name = "button0", displayName = "Button 0", layout = "Button", bit = 0, usages = new[] { "PrimaryButton", "PrimaryTrigger", "Submit", "GripButton", "TriggerButton" }, aliases = new string[] { "gripPressed", "triggerPressed" })]
+        [InputControl(name = "button1", displayName = "Button 1", layout = "Button", bit = 1, usages = new[] { "SecondaryAction", "GripButton" }, aliases = new[] { "gripPressed" })]
+        [InputControl(name = "button2", displayName = "Button 2", layout = "Button", bit = 2)]
+        [InputControl(name = "button3", displayName = "Button 3", layout = "Button", bit = 3)]
+        [InputControl(name = "button4", displayName = "Button 4", layout = "Button", bit = 4)]
+        [InputControl(name = "isTracked", displayName = "Tracked", layout = "Button", bit = 5)]
         public UInt16 buttons;
 
         /// <summary>
@@ -252,7 +251,7 @@ namespace QuaviTra.Unity.XRInput
         /// gives 22, plus 4 of int gives 26.
         /// </summary>
         [FieldOffset(2)]
-        [InputControl(usage = "Primary2DAxis", processors = "stickDeadzone", aliases = new string[] { "thumbstick", "joystick" }, offset = (uint)2)]
+        [InputControl(usage = "Primary2DAxis", processors = "stickDeadzone", aliases = new string[] { "thumbstick", "joystick" }, offset = 2)]
         public Vector2 primary2DAxis;
 
         [FieldOffset(10)] [InputControl(name = "devicePosition", displayName = "Position", layout = "Vector3")]
